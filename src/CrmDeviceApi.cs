@@ -223,7 +223,7 @@ public sealed class CrmDeviceApi : IDisposable
 	/// Returns null for anything it does not recognise, which lets the exception filter in
 	/// SendAsync pass it on.
 	/// </summary>
-	private static CrmError? Transport(Exception ex, CancellationToken cancellationToken)
+	internal static CrmError? Transport(Exception ex, CancellationToken cancellationToken)
 		{
 		return ex switch
 			{
@@ -240,7 +240,7 @@ public sealed class CrmDeviceApi : IDisposable
 	/// Builds a failed result from status, body and headers. A body that cannot be read or parsed
 	/// only loses code and minVersion.
 	/// </summary>
-	private static async Task<CrmCall<T>> FailAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+	internal static async Task<CrmCall<T>> FailAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
 		{
 		string? code = null, minVersion = null;
 

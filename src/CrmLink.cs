@@ -5,6 +5,8 @@
  * settings from the document and keeps machine-specific network settings only from an earlier
  * CRM-managed account. SameRegistration compares two accounts so that an unchanged re-provision
  * can be recognised.
+ * Declares the error codes for CRM linking, the outcomes of a CRM sync, and a store that can load,
+ * save and delete one saved CrmLink.
  */
 namespace Softphone;
 
@@ -141,3 +143,54 @@ public static class CrmAccountMapper
 			}
 		}
 	}
+
+
+public enum CrmError
+{
+    /// <summary>
+    /// The default value, meaning no error.
+    /// </summary>
+    None,
+    CodeFormat,
+    InvalidCode,
+    Revoked,
+    NoExtension,
+    PbxNotConfigured,
+    AccountDisabled,
+    TenantSuspended,
+    RateLimited,
+    Network,
+    Timeout,
+    Tls,
+    Server,
+    InvalidAddress,
+    InsecureAddress,
+    InvalidResponse,
+    TokenUnreadable,
+    Outdated,
+    DeviceLimit,
+    PolicyDenied,
+    WebDesktopExclusive,
+    NotPermitted,
+    RecordingNotFound,
+    SmsNotConfigured,
+    Rejected,
+}
+
+public enum CrmSyncStatus
+{
+    NotLinked,
+    Unchanged,
+    Updated,
+    Revoked,
+    NoExtension,
+    PolicyBlocked,
+    Failed,
+}
+
+public interface ICrmLinkStore
+{
+    CrmLink? Load();
+    void Save(CrmLink link);
+    void Delete();
+}

@@ -45,20 +45,6 @@ public sealed class CrmClientPolicy
     public bool ForceUpdate { get; set; }
 }
 
-public enum CrmError
-{
-    None,
-    NetworkFailure,
-    Cancelled,
-    InvalidCode,
-    RateLimited,
-    ClockSkew,
-    ServerError,
-    InvalidAddress,
-    InsecureAddress,
-    IncompleteProvisioning
-}
-
 public sealed class CrmResult
 {
     private CrmResult(CrmProvisioning provisioning, CrmError error, TimeSpan? retryAfter, string minVersion = null)
@@ -86,4 +72,53 @@ public sealed class CrmResult
     /// </summary>
     public static CrmResult Fail(CrmError error, TimeSpan? retryAfter = null, string minVersion = null) =>
         new(null, error, retryAfter, minVersion);
+}
+
+/// <summary>
+/// One device call's outcome: the value on success, otherwise the mapped error with the CRM's own
+/// code, its Retry-After delay and, for Outdated, the minimum version.
+/// </summary>
+public sealed record CrmCall<T>(T? Value, CrmError Error = CrmError.None, string? Code = null, TimeSpan? RetryAfter = null, string? MinVersion = null)
+{
+    public bool Ok => Error == CrmError.None;
+}
+
+public sealed class CrmCallPage
+{
+    public List<CrmCallItem> Items { get; set; } = [];
+}
+
+public sealed class CrmCallItem
+{
+    public Guid Id { get; set; }
+    public string Number { get; set; } = "";
+    public DateTimeOffset StartedAt { get; set; }
+    public bool HasRecording { get; set; }
+}
+
+public sealed class CrmSmsStatus
+{
+    public bool Configured { get; set; }
+    public int LocalEncoding { get; set; }
+}
+
+public sealed class CrmSmsTemplate
+{
+    public string Name { get; set; } = "";
+    public string TextTr { get; set; } = "";
+    public string TextEn { get; set; } = "";
+}
+
+public sealed class CrmSmsSendResult
+{
+    public int Queued { get; set; }
+    public int Rejected { get; set; }
+    public List<CrmSmsSendItem> Items { get; set; } = [];
+}
+
+public sealed class CrmSmsSendItem
+{
+    public int Index { get; set; }
+    public string Status { get; set; } = "";
+    public string ErrorCode { get; set; } = "";
 }

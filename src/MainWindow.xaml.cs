@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         _tray.ContextMenuStrip.Items.Add("Hesap", null, (_, _) => { Reveal(); OpenAccount(); });
         _tray.ContextMenuStrip.Items.Add("Rahatsız etme", null, (_, _) => ToggleDnd());
         _tray.ContextMenuStrip.Items.Add("Web sitesini ziyaret et", null,
-            (_, _) => OpenExternal(AppInfo.WebsiteUrl));
+            (_, _) => OpenExternal(AppInfo.Website));
         // Item 3 is the do-not-disturb entry, the fourth one added above; adding items before it
         // would shift this index. Each item's Tag keeps its first Text, so Loc.T always translates
         // from the source text rather than from a previous translation.
@@ -1417,7 +1417,7 @@ public partial class MainWindow : Window
                 Loc.F("{0} arama kaydının tamamı silinsin mi? Rehberde kayıtlı olmayan {1} numara da kaybolacak. Bu işlem geri alınamaz.",
                     _calls.Count, unsaved.Count),
                 Loc.T("Tümünü sil"), Loc.T("Kayıtsızları koru"));
-            if (choice == Choice.No) return;
+            if (choice == Choice.Cancel) return;
             if (choice == Choice.Alternative)
             {
                 var kept = new HashSet<string>();
@@ -1567,7 +1567,7 @@ public partial class MainWindow : Window
                 Loc.F("{0} rehberde kayıtlı değil ve bu, numaranın geçmişteki son kaydı. Silerseniz numara kaybolur.", record.Number),
                 Loc.T("Yine de sil"), Loc.T("Rehbere ekle"));
             // Choosing to add a contact and then cancelling that dialog also cancels the delete.
-            if (choice == Choice.No || (choice == Choice.Alternative && AddContactFor(record.Number) == null)) return;
+            if (choice == Choice.Cancel || (choice == Choice.Alternative && AddContactFor(record.Number) == null)) return;
         }
         _calls.Remove(record);
         SaveCalls();
@@ -1798,8 +1798,8 @@ public partial class MainWindow : Window
         var log = CreateMenuItem("Kayıt dosyasını aç", () => OpenExternal(Storage.LogPath));
         log.IsEnabled = _settings.EnableLog && File.Exists(Storage.LogPath);
         menu.Items.Add(log);
-        if (AppInfo.WebsiteUrl.Length > 0)
-            menu.Items.Add(CreateMenuItem("Web sitesini ziyaret et", () => OpenExternal(AppInfo.WebsiteUrl)));
+        if (AppInfo.Website.Length > 0)
+            menu.Items.Add(CreateMenuItem("Web sitesini ziyaret et", () => OpenExternal(AppInfo.Website)));
         menu.Items.Add(CreateMenuItem("Varsayılan arama uygulaması yap", MakeDefaultDialer));
         menu.Items.Add(new Separator());
         if (_updates.ReadyVersion is { } version)
@@ -2185,7 +2185,7 @@ public partial class MainWindow : Window
         var number = dialog.Number;
         var isManual = dialog.IsManual;
 
-        if (dialog.Mode == TransferWindow.TransferMode.Blind)
+        if (dialog.Mode == TransferMode.Direct)
         {
             if (!await _phone.Transfer(number)) ShowStatus("Aktarma başarısız", "Err");
             else if (isManual) OfferToSaveTransferred(number);
@@ -2267,7 +2267,7 @@ public partial class MainWindow : Window
     private void OnContactRowEdit(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not Contact contact) return;
-        var dialog = new ContactWindow("Kişiyi düzenle", contact) { Owner = this };
+        var dialog = new ContactWindow("Kişiyi düzenle", contact, true) { Owner = this };
         // The number may stay the same as the contact's own; Name and Number are changed on the
         // existing object.
         if (!dialog.ShowDialog().GetValueOrDefault() || IsDuplicate(dialog.Number, contact)) return;

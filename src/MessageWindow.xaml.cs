@@ -96,13 +96,3 @@ public partial class MessageWindow : Window
         DialogResult = false;
     }
 }
-
-/// <summary>
-/// Result of a three-way confirmation.
-/// </summary>
-public enum Choice
-{
-    Cancel,
-    Confirm,
-    Alternative,
-}

@@ -33,8 +33,8 @@ public static class Program
     public static void Main(string[] args)
     {
         VelopackApp.Build()
-            .OnAfterInstallFastCallback(_ => Integration.Register(install: false))
-            .OnAfterUpdateFastCallback(_ => Integration.Register(install: false))
+            .OnAfterInstallFastCallback(_ => Integration.Register(force: false))
+            .OnAfterUpdateFastCallback(_ => Integration.Register(force: false))
             .OnBeforeUninstallFastCallback(_ => Integration.Unregister())
             .Run();
         // The arguments are joined with spaces, so a link split across several arguments is
