@@ -105,6 +105,33 @@ public static class AudioDevices
         }
     }
 
+    /// <summary>Master level of the preferred microphone, 0..1 like the slider; null when there is none.</summary>
+    public static double? GetMicrophoneVolume()
+    {
+        try
+        {
+            using var device = Resolve(NAudio.CoreAudioApi.DataFlow.Capture, PreferredMicrophone, out _);
+            return device?.AudioEndpointVolume.MasterVolumeLevelScalar;
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    public static void SetMicrophoneVolume(double volume)
+    {
+        try
+        {
+            using var device = Resolve(NAudio.CoreAudioApi.DataFlow.Capture, PreferredMicrophone, out _);
+            if (device != null) device.AudioEndpointVolume.MasterVolumeLevelScalar = (float)Math.Clamp(volume, 0, 1);
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException)
+        {
+            Log.Write("Mikrofon seviyesi ayarlanamadı: " + ex.Message);
+        }
+    }
+
     /// <summary>
     /// True when Windows Privacy -> Microphone denies every desktop app - the device side can be perfect and
     /// the microphone still captures silence, with no exception anywhere.

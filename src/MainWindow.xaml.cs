@@ -978,7 +978,7 @@ public partial class MainWindow : Window
             // Statuses follow the order of accounts in the book; a line without a reported status
             // counts as connecting and offline.
             var statuses = _book.Accounts.Where(a => _lines.ContainsKey(a))
-                .Select(a => (Account: a, Status: _lineStatus.TryGetValue(_lines[a], out var status) ? status : ("Bağlanıyor...", false))).ToList();
+                .Select(a => (Account: a, Status: _lineStatus.TryGetValue(_lines[a], out var status) ? status : (Text: "Bağlanıyor...", Online: false))).ToList();
             var online = statuses.Where(s => s.Status.Online).ToList();
             var bad = statuses.FirstOrDefault(s => !s.Status.Online);
             _online = online.Count > 0;

@@ -59,7 +59,7 @@ public static class PbxApi
 		var hosts = Storage.LoadAccounts().Accounts
 			.SelectMany(a => new[] { a.Server, a.Proxy, a.Domain })
 			.Where(h => h.Length > 0)
-			.Select(h => SipPhone.SplitHostPort(h).Host);
+			.Select(h => SipPhone.SplitHostPort(h, 5060).Host);
 		if (!hosts.Any(h => h.Equals(uri.Host, StringComparison.OrdinalIgnoreCase)))
 		{
 			Log.Write("Santral API adresi reddedildi (hesaptaki santral sunucusu değil): " + uri.Host);
@@ -123,7 +123,7 @@ public static class PbxApi
 		{
 			return new Response(false, Loc.T("Santral API adresi, hesaptaki santral sunucusuyla aynı olmalı."), [], "");
 		}
-		var query = new[] { ("username", settings.User), ("password", password), ("action", action) }
+		var query = new (string Key, string Value)[] { ("username", settings.User), ("password", password), ("action", action) }
 			.Concat(parameters)
 			.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value));
 

@@ -23,8 +23,8 @@ public static class Program
     private static readonly string InstanceName = @"DevExpress.Softphone." + Environment.UserName;
 
     /// <summary>Geliştirme ortamında veya disableRegistration dosyası varken sistem kaydı yapılmaz.</summary>
-    public static bool RegistrationDisabled { get; } =
-        VelopackRuntimeInfo.IsFallbackToDevelopmentEnvironment || File.Exists("disableRegistration");
+    public static bool RegistrationDisabled =>
+        Velopack.Locators.VelopackLocator.Current.CurrentlyInstalledVersion is null || File.Exists("disableRegistration");
 
     /// <summary>Program açılırken verilen komut satırı.</summary>
     public static string StartCommand { get; private set; } = "";

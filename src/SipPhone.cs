@@ -606,7 +606,7 @@ public sealed class SipPhone : IDisposable
         _audio?.PauseAudio();
 
         var consult = new SIPUserAgent(_transport, _proxy);
-        consult.OnCallHungup += _ => _ = EndConsult("Danışılan kişi kapattı");
+        consult.OnCallHungup += hungup => _ = EndConsult("Danışılan kişi kapattı");
         _consult = consult;
         _consultTarget = target;
         ConsultChanged?.Invoke("Danışılıyor: " + target);
@@ -780,11 +780,11 @@ public sealed class SipPhone : IDisposable
     public static IReadOnlyList<string> OutputDevices() => AudioDevices.Outputs();
 
     /// <summary>
-    /// SpeakerGain is static and so affects every CallAudio; the percentage is clamped, so 150
-    /// gives 1.0 and 40 gives 0.4.
+    /// SpeakerGain is static and so affects every CallAudio; the slider's 0..1 value is clamped, so 1.5
+    /// gives 1.0 and 0.4 gives 0.4.
     /// </summary>
-    public static void SetSpeakerVolume(double percent) =>
-        CallAudio.SpeakerGain = (float)(Math.Clamp(percent, 0, 100) / 100.0);
+    public static void SetSpeakerVolume(double volume) =>
+        CallAudio.SpeakerGain = (float)Math.Clamp(volume, 0, 1);
 
     public static double? GetMicrophoneVolume() => AudioDevices.GetMicrophoneVolume();
     public static void SetMicrophoneVolume(double percent) => AudioDevices.SetMicrophoneVolume(percent);
