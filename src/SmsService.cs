@@ -160,11 +160,12 @@ public static class SmsService
         }
     }
 
-    /// <summary>Basic kimlik yalnızca resmî Telsam adresine; keyfi URL girilirse istek gitmez.</summary>
+    /// <summary>Basic kimlik yalnızca resmî Telsam adresine ya da (http de olabilir) bu bilgisayara;
+    /// keyfi URL girilirse istek gitmez.</summary>
     public static bool IsAllowedApiUrl(string url)
         => Uri.TryCreate(url.Trim(), UriKind.Absolute, out var u)
-           && u.Scheme == Uri.UriSchemeHttps
-           && (u.Host.Equals("telsam.com.tr", StringComparison.OrdinalIgnoreCase)
+           && (u.Scheme == Uri.UriSchemeHttps || u.IsLoopback && u.Scheme == Uri.UriSchemeHttp)
+           && (u.IsLoopback || u.Host.Equals("telsam.com.tr", StringComparison.OrdinalIgnoreCase)
                || u.Host.EndsWith(".telsam.com.tr", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
