@@ -16,6 +16,8 @@ public sealed class Pbx : IStandIn
 
 	public string User { get; set; } = "api";
 	public string Password { get; set; } = "secret";
+	/// <summary>The trunk number that outgoing calls show, as the call records' src.</summary>
+	public string OutboundCallerId { get; set; } = "902124440000";
 	public Dictionary<string, (string Name, bool Online)> Users { get; } = new()
 	{
 		["101"] = ("Ayşe Yılmaz", true),
@@ -36,7 +38,7 @@ public sealed class Pbx : IStandIn
 	{
 		lock (_gate)
 		{
-			var cdr = new Cdr(Calls.Count + 1, started ?? DateTime.Now.AddSeconds(-seconds), extension, number, seconds, "outgoing",
+			var cdr = new Cdr(Calls.Count + 1, started ?? DateTime.Now.AddSeconds(-seconds), OutboundCallerId, number, seconds, "outgoing",
 				$"SIP/{extension}-{Calls.Count + 1:x8}", Audio.Recording(Math.Max(1, seconds)));
 			Calls.Add(cdr);
 			return cdr;

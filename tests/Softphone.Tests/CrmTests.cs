@@ -4,6 +4,7 @@ using StandIns;
 namespace Softphone.Tests;
 
 /// <summary>CrmSession and CrmDeviceApi, as MainWindow and SmsWindow drive them, against the CRM stand-in.</summary>
+[Collection("Data folder")]
 public class CrmTests : IAsyncLifetime
 {
 	private readonly Crm _crm = new();
