@@ -85,6 +85,8 @@ public sealed class CallAudio(string microphone, string speaker, IReadOnlyList<s
             capture.StartRecording();
             (_capture, _captured, _microphone) = (capture, buffer, AudioDevices.Adapt(buffer.ToSampleProvider(), 8000, 1));
             MicrophoneWorking = true;
+            // A device that opens fine still captures silence when Windows privacy denies it.
+            if (AudioDevices.MicrophoneBlockedByPrivacy()) Log.Write("Mikrofon Windows gizlilik ayarlarında engelli");
         }
         catch (Exception ex)
         {
