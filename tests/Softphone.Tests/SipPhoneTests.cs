@@ -34,7 +34,7 @@ public class SipPhoneTests
 	}
 
 	[Fact]
-	public async Task RegistersDialsHoldsSendsDigitsAndHangsUp()
+	public async Task RegistersDialsHoldsMutesSendsDigitsAndHangsUp()
 	{
 		var (phone, states, finished) = await Registered("101");
 
@@ -46,6 +46,8 @@ public class SipPhoneTests
 		Assert.True(phone.IsOnHold);
 		phone.ToggleHold();
 		Assert.False(phone.IsOnHold);
+		await phone.ToggleMute();
+		Assert.True(phone.IsMuted);
 		await phone.SendDigit('5');
 		await phone.SendDigit('#');
 		Assert.Contains("DTMF 101 -> 05321112233: 5", StandInExchange.Log);
@@ -60,7 +62,7 @@ public class SipPhoneTests
 	}
 
 	[Fact]
-	public async Task IncomingCallIsAnsweredOrRejected()
+	public async Task IncomingCallIsAnsweredRejectedOrRefusedWhileDoNotDisturb()
 	{
 		var (phone, _, finished) = await Registered("102");
 		var rang = new List<string>();
@@ -80,6 +82,12 @@ public class SipPhoneTests
 		await Until(() => finished.Count == 2);
 		Assert.Equal(("Gelen", "Reddedildi"), (finished[1].Direction, finished[1].Info));
 		Assert.Contains("486 102 -> 05550000002", StandInExchange.Log);
+
+		phone.Settings = new Settings { DenyIncoming = true };
+		Assert.True(StandInExchange.Ring("102", "05550000003"));
+		await Until(() => finished.Count == 3);
+		Assert.Equal(("Rahatsız etme", 2), (finished[2].Info, rang.Count));
+		Assert.Contains("486 102 -> 05550000003", StandInExchange.Log);
 		phone.Dispose();
 	}
 
