@@ -41,6 +41,8 @@ public class SipPhoneTests
 		await phone.Dial("0532 111 22 33");
 		Assert.Equal(PhoneState.InCall, phone.State);
 		Assert.Contains(PhoneState.Calling, states);
+		// The far side's audio arrives, so the no-audio warning stays off.
+		await Until(() => phone.ReceivedPackets > 0);
 
 		phone.ToggleHold();
 		Assert.True(phone.IsOnHold);
