@@ -141,8 +141,8 @@ public sealed class CallAudio(string microphone, string speaker, IReadOnlyList<s
                 _playTried = true;
                 _received = new BufferedWaveProvider(Narrowband) { DiscardOnBufferOverflow = true };
                 _volume = new VolumeSampleProvider(_received.ToSampleProvider());
-                try { _output = AudioDevices.Play(speaker, _volume); }
-                catch (Exception ex) { Log.Write($"Hoparlör açılamadı ({label}): " + ex.Message); }
+                // Play logs its own failure and gives null, and the call goes on without sound.
+                _output = AudioDevices.Play(speaker, _volume);
             }
             _volume!.Volume = SpeakerGain;
             _received!.AddSamples(pcm, 0, pcm.Length);
