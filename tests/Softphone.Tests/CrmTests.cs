@@ -1,25 +1,17 @@
-using Microsoft.AspNetCore.Builder;
 using StandIns;
 
 namespace Softphone.Tests;
 
 /// <summary>CrmSession and CrmDeviceApi, as MainWindow and SmsWindow drive them, against the CRM stand-in.</summary>
 [Collection("Data folder")]
-public class CrmTests : IAsyncLifetime
+public class CrmTests : StandInTests<Crm>
 {
-	private readonly Crm _crm = new();
-	private WebApplication _server = null!;
-
-	public async Task InitializeAsync() => _server = await StandIn.Start(_crm);
-
-	public async Task DisposeAsync() => await _server.DisposeAsync();
-
-	private CrmSession Session(string version = "1.4.0") => new(new FileCrmLinkStore(), apiUrl: _server.Urls.First(), appVersion: version);
+	private CrmSession Session(string version = "1.4.0") => new(new FileCrmLinkStore(), apiUrl: Url, appVersion: version);
 
 	private async Task<(CrmSession Session, Account Account)> Paired()
 	{
 		var session = Session();
-		var paired = await session.PairAsync(_crm.IssueCode(), "PC-1", null);
+		var paired = await session.PairAsync(Server.IssueCode(), "PC-1", null);
 		Assert.True(paired.Ok, paired.Error.ToString());
 		return (session, paired.Account!);
 	}
@@ -35,7 +27,7 @@ public class CrmTests : IAsyncLifetime
 		Assert.Equal("secret", Storage.Unprotect(saved.ProtectedPassword));
 		Assert.True(Session().IsLinked);
 
-		_crm.Account.DisplayName = "Ayşe Kaya";
+		Server.Account.DisplayName = "Ayşe Kaya";
 		var synced = await session.RefreshAsync(saved);
 		Assert.Equal(CrmSyncStatus.Updated, synced.Status);
 		Assert.Equal("Ayşe Kaya", synced.Account!.DisplayName);
@@ -50,12 +42,12 @@ public class CrmTests : IAsyncLifetime
 	[Fact]
 	public async Task PairingRefusesAUsedCodeAndLimitsGuesses()
 	{
-		var code = _crm.IssueCode();
+		var code = Server.IssueCode();
 		Assert.True((await Session().PairAsync(code, "PC-1", null)).Ok);
 		Assert.Equal(CrmError.InvalidCode, (await Session().PairAsync(code, "PC-2", null)).Error);
 		for (int i = 0; i < 4; i++) await Session().PairAsync("00000000", "PC-2", null);
 
-		var limited = await Session().PairAsync(_crm.IssueCode(), "PC-2", null);
+		var limited = await Session().PairAsync(Server.IssueCode(), "PC-2", null);
 
 		Assert.Equal((CrmError.RateLimited, TimeSpan.FromSeconds(60)), (limited.Error, limited.RetryAfter));
 	}
@@ -64,7 +56,7 @@ public class CrmTests : IAsyncLifetime
 	public async Task OutdatedVersionIsBlockedWithTheMinimumVersion()
 	{
 		var (session, account) = await Paired();
-		_crm.MinVersion = new Version(2, 0, 0);
+		Server.MinVersion = new Version(2, 0, 0);
 
 		var synced = await session.RefreshAsync(account);
 
@@ -84,9 +76,9 @@ public class CrmTests : IAsyncLifetime
 
 		Assert.Equal((1, 1), (sent.Value!.Queued, sent.Value.Rejected));
 		Assert.Equal("sms.invalid_number", sent.Value.Items[1].ErrorCode);
-		Assert.Equal("Sayın Ali, merhaba.", _crm.Sent[0].Text);
+		Assert.Equal("Sayın Ali, merhaba.", Server.Sent[0].Text);
 
-		_crm.SmsConfigured = false;
+		Server.SmsConfigured = false;
 		var refused = await api.SmsTemplatesAsync();
 		Assert.Equal((CrmError.SmsNotConfigured, "sms.not_configured"), (refused.Error, refused.Code));
 	}
@@ -96,14 +88,14 @@ public class CrmTests : IAsyncLifetime
 	{
 		var (session, _) = await Paired();
 		var started = DateTime.Now.AddMinutes(-5);
-		_crm.Calls.Add(new Crm.Call(Guid.NewGuid(), "905321112233", started.AddMinutes(-10), Audio.Recording(1)));
-		_crm.Calls.Add(new Crm.Call(Guid.NewGuid(), "905321112233", started.AddSeconds(20), Audio.Recording(2)));
+		Server.Calls.Add(new Crm.Call(Guid.NewGuid(), "905321112233", started.AddMinutes(-10), Audio.Recording(1)));
+		Server.Calls.Add(new Crm.Call(Guid.NewGuid(), "905321112233", started.AddSeconds(20), Audio.Recording(2)));
 		var api = session.CreateDeviceApi()!;
 
 		var match = CrmDeviceApi.Match((await api.RecentCallsAsync(100)).Value!, "0532 111 22 33", started);
 		var wav = await api.RecordingAsync(match!.Id);
 
-		Assert.Equal(_crm.Calls[1].Id, match.Id);
+		Assert.Equal(Server.Calls[1].Id, match.Id);
 		Assert.Equal(44 + 2 * 16000, wav.Value!.Length);
 		Assert.Equal(CrmError.RecordingNotFound, (await api.RecordingAsync(Guid.NewGuid())).Error);
 	}

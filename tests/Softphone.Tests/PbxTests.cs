@@ -1,25 +1,20 @@
-using Microsoft.AspNetCore.Builder;
 using StandIns;
 
 namespace Softphone.Tests;
 
 /// <summary>PbxApi and PbxRecordings, as the settings and the call history drive them, against the PBX stand-in.</summary>
 [Collection("Data folder")]
-public class PbxTests : IAsyncLifetime
+public class PbxTests : StandInTests<Pbx>
 {
-	private readonly Pbx _pbx = new();
-	private WebApplication _server = null!;
 	private PbxApiSettings _settings = null!;
 
-	public async Task InitializeAsync()
+	public override async Task InitializeAsync()
 	{
-		_server = await StandIn.Start(_pbx);
+		await base.InitializeAsync();
 		// The API address must be the account's PBX server, as the program requires.
 		Storage.SaveAccounts(new AccountBook { Accounts = [new Account { Server = "127.0.0.1", User = "101" }], Active = 0 });
-		_settings = new PbxApiSettings { Url = _server.Urls.First(), User = "api", ProtectedPassword = Storage.Protect("secret") };
+		_settings = new PbxApiSettings { Url = Url, User = "api", ProtectedPassword = Storage.Protect("secret") };
 	}
-
-	public async Task DisposeAsync() => await _server.DisposeAsync();
 
 	[Fact]
 	public async Task UsersAreListedWithTheirOnlineStateAndABadLoginIsNamed()
@@ -39,7 +34,7 @@ public class PbxTests : IAsyncLifetime
 	[Fact]
 	public async Task ApiAddressOtherThanTheAccountsServerIsRefused()
 	{
-		_settings.Url = _server.Urls.First().Replace("127.0.0.1", "localhost");
+		_settings.Url = Url.Replace("127.0.0.1", "localhost");
 
 		var (response, _) = await PbxApi.Users(_settings);
 
@@ -55,7 +50,7 @@ public class PbxTests : IAsyncLifetime
 		Assert.Equal(["Acme Muhasebe: 02125550000", "Acme Muhasebe: 05321112233", "Kargo Destek: 4440000"],
 			contacts.Select(c => $"{c.Name}: {c.Number}"));
 
-		_pbx.Directory.Clear();
+		Server.Directory.Clear();
 		Assert.Equal("010", (await PbxApi.Directory(_settings)).Item1.ErrorId);
 	}
 
@@ -63,8 +58,8 @@ public class PbxTests : IAsyncLifetime
 	public async Task CallRecordingComesBackAsAPlayableWavAndTheOutboundNumberFromTheRecords()
 	{
 		var started = DateTime.Now.AddMinutes(-2);
-		_pbx.AddCall("101", "05321112233", 30, started.AddMinutes(-2));
-		_pbx.AddCall("101", "05321112233", 4, started.AddSeconds(2));
+		Server.AddCall("101", "05321112233", 30, started.AddMinutes(-2));
+		Server.AddCall("101", "05321112233", 4, started.AddSeconds(2));
 		var record = new CallRecord { Number = "0532 111 22 33", Started = started, Seconds = 5, Direction = "Giden", Line = "101" };
 
 		var found = await PbxRecordings.Fetch(_settings, record);

@@ -1,22 +1,17 @@
-using Microsoft.AspNetCore.Builder;
 using StandIns;
 
 namespace Softphone.Tests;
 
 /// <summary>SmsService, as SmsWindow and SmsSettingsWindow drive it, against the SMS provider stand-in.</summary>
-public class SmsTests : IAsyncLifetime
+public class SmsTests : StandInTests<Sms>
 {
-	private readonly Sms _provider = new();
-	private WebApplication _server = null!;
 	private SmsSettings _settings = null!;
 
-	public async Task InitializeAsync()
+	public override async Task InitializeAsync()
 	{
-		_server = await StandIn.Start(_provider);
-		_settings = new SmsSettings { ApiUrl = _server.Urls.First(), User = "demo", ProtectedPassword = Storage.Protect("secret"), Sender = "ORNEKLTD", Encoding = 1 };
+		await base.InitializeAsync();
+		_settings = new SmsSettings { ApiUrl = Url, User = "demo", ProtectedPassword = Storage.Protect("secret"), Sender = "ORNEKLTD", Encoding = 1 };
 	}
-
-	public async Task DisposeAsync() => await _server.DisposeAsync();
 
 	private Task<SmsService.Result> Send(string number, string text) =>
 		SmsService.Send(_settings, Storage.Unprotect(_settings.ProtectedPassword), SmsService.ToApiNumber(number)!, text);
@@ -34,21 +29,21 @@ public class SmsTests : IAsyncLifetime
 		Assert.True(second.Ok);
 		Assert.True(credit.Ok);
 		Assert.Equal((100 - texts.Sum(t => SmsService.Parts(t, 1))).ToString(), left);
-		Assert.Equal(["905321112233", "905551234567"], _provider.Sent.Select(m => m.Number));
+		Assert.Equal(["905321112233", "905551234567"], Server.Sent.Select(m => m.Number));
 	}
 
 	[Fact]
 	public async Task ProviderErrorsAreShownInTheirOwnWords()
 	{
 		Assert.Equal("Numara geçersiz, kara listede veya İYS onayı yok.", (await Send("0212 555 00 00", "Merhaba")).Message);
-		_provider.Credit = 0;
+		Server.Credit = 0;
 		Assert.Equal("SMS krediniz yetersiz.", (await Send("0532 111 22 33", "Merhaba")).Message);
 		Assert.Equal("Kullanıcı adı/parola hatalı, IP kısıtı var veya API yetkisi yok.", (await SmsService.Credit(_settings, "wrong")).Result.Message);
 		Assert.Null(SmsService.ToApiNumber("12345"));
 
 		_settings.ApiUrl = "https://sms.example.com";
 		Assert.Equal("SMS API adresi yalnızca https://….telsam.com.tr olabilir.", (await Send("0532 111 22 33", "Merhaba")).Message);
-		Assert.Empty(_provider.Sent);
+		Assert.Empty(Server.Sent);
 	}
 
 	[Fact]
