@@ -51,7 +51,8 @@ public sealed class Crm : IStandIn
 
 	public string Command(string line)
 	{
-		var (verb, rest) = (line.Split(' ', 2)[0], line.Split(' ', 2).ElementAtOrDefault(1) ?? "");
+		var words = line.Split(' ', 2);
+		var (verb, rest) = (words[0], words.ElementAtOrDefault(1) ?? "");
 		switch (verb)
 		{
 			case "code": return "pairing code: " + IssueCode();
