@@ -46,7 +46,7 @@ public static class PbxApi
 		var url = settings.Url.Trim().TrimEnd('/');
 		if (!url.Contains("://", StringComparison.Ordinal))
 		{
-			url = "http://" + url;
+			url = "https://" + url;
 		}
 
 		if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)

@@ -39,6 +39,8 @@ public class PbxTests : StandInTests<Pbx>
 		var (response, _) = await PbxApi.Users(_settings);
 
 		Assert.Equal((false, "Santral API adresi, hesaptaki santral sunucusuyla aynı olmalı."), (response.Ok, response.Message));
+		// An address without a scheme is taken as https, so the password never goes out in plain http.
+		Assert.Equal("https://127.0.0.1:8088", PbxApi.BaseUrl(new PbxApiSettings { Url = "127.0.0.1:8088" }));
 	}
 
 	[Fact]
