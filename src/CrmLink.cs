@@ -109,10 +109,10 @@ public static class CrmAccountMapper
 			DisplayName = p.DisplayName.Trim(),
 			CrmManaged = true,
 			Proxy = keep?.Proxy ?? "",
+			Transport = p.Transport ?? previous?.Transport ?? "",
 
 			// Kept only from a line that was already CRM-managed.
 			EncryptMedia = keep?.EncryptMedia ?? false,
-			Transport = p.Transport ?? keep?.Transport ?? "",
 			PublicAddress = keep?.PublicAddress ?? "",
 			LocalPort = keep?.LocalPort ?? 0,
 			StunServer = keep?.StunServer ?? "",

@@ -37,6 +37,10 @@ public class CrmTests : StandInTests<Crm>
 		Assert.Equal(CrmError.None, await session.UnlinkAsync());
 		Assert.False(session.IsLinked);
 		Assert.Equal(CrmError.Revoked, (await api.SmsStatusAsync()).Error);
+
+		// A document without a transport keeps the one of the line it replaces.
+		var relinked = await Session().PairAsync(Server.IssueCode(), "PC-1", new Account { Transport = "TCP" });
+		Assert.Equal("TCP", relinked.Account!.Transport);
 	}
 
 	[Fact]
