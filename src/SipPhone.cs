@@ -30,9 +30,9 @@ public sealed class SipPhone : IDisposable
     /// </summary>
     private readonly SIPTransport _transport = new();
     /// <summary>
-    /// Replaced on every Connect by an agent bound to the resolved proxy; the constructor's
-    /// proxy-less agent only exists so that properties such as IsOnHold work before the first
-    /// connect.
+    /// Replaced on every Connect that finds no call by an agent bound to the resolved proxy; the
+    /// constructor's proxy-less agent only exists so that properties such as IsOnHold work before
+    /// the first connect.
     /// </summary>
     private SIPUserAgent _agent;
     private SIPRegistrationUserAgent? _registration;
@@ -334,10 +334,17 @@ public sealed class SipPhone : IDisposable
             _transport.ContactHost = _publicAddress?.ToString();
 
             // The old agent is disposed and replaced so that new calls use the proxy resolved in
-            // this attempt.
-            _agent.Dispose();
-            _proxy = proxy;
-            _agent = CreateAgent(proxy);
+            // this attempt; while it holds a call it is kept, and the line reconnects after the call.
+            lock (CallClaimLock)
+            {
+                if (HasCall) _reconnectAfterCall = true;
+                else
+                {
+                    _agent.Dispose();
+                    _proxy = proxy;
+                    _agent = CreateAgent(proxy);
+                }
+            }
 
             // The registration is for user@EffectiveDomain and is sent to the server name plus the
             // transport suffix, with a requested expiry of 120 seconds; the contact URI gives only

@@ -43,6 +43,8 @@ public class SipPhoneTests
 		Assert.Contains(PhoneState.Calling, states);
 		// The far side's audio arrives, so the no-audio warning stays off.
 		await Until(() => phone.ReceivedPackets > 0);
+		// A reconnect during the call keeps the agent that holds it.
+		await phone.Connect(new Account { Server = "127.0.0.1", User = "101", ProtectedPassword = Storage.Protect("secret") });
 
 		phone.ToggleHold();
 		Assert.True(phone.IsOnHold);
