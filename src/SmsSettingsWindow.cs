@@ -30,10 +30,10 @@ public partial class SmsSettingsWindow : Window
         InitializeComponent();
         Theme.Apply(this);
 
-        // Edits go to a clone, and Result starts as that unedited clone, so closing without OK
-        // yields the original values.
+        // Edits go to a clone, and Result starts as a second, unedited clone, so closing without
+        // OK yields the original values.
         _settings = current.Clone();
-        Result = _settings;
+        Result = current.Clone();
 
         ApiUrlBox.Text = _settings.ApiUrl;
         UserBox.Text = _settings.User;
