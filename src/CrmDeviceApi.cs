@@ -124,7 +124,7 @@ public sealed class CrmDeviceApi : IDisposable
 				{
 				if (!response.IsSuccessStatusCode)
 					{
-					return await FailAsync<byte[]>(response, cancellationToken).ConfigureAwait(false);
+					return await FailAsync<byte[]>(response, deadline.Token).ConfigureAwait(false);
 					}
 
 				// Without a Content-Length header, as with chunked transfer, declared is null and
@@ -204,7 +204,7 @@ public sealed class CrmDeviceApi : IDisposable
 				{
 				if (!response.IsSuccessStatusCode)
 					{
-					return await FailAsync<T>(response, cancellationToken).ConfigureAwait(false);
+					return await FailAsync<T>(response, deadline.Token).ConfigureAwait(false);
 					}
 
 				// A JSON null body yields default(T) with no error.
