@@ -213,12 +213,12 @@ public static class SmsService
     {
         (int single, int multi) = encoding switch
         {
-            2 => (65, 66),    // Unicode
+            2 => (66, 65),    // Unicode
             0 => (155, 152),  // GSM
             _ => (150, 148)   // Türkçe
         };
         // Length counts UTF-16 characters. Example: 156 GSM characters are more than 155, so
-        // ceil(156/152) gives 2 parts; 130 Unicode characters give ceil(130/66) = 2 parts; empty
+        // ceil(156/152) gives 2 parts; 130 Unicode characters give ceil(130/65) = 2 parts; empty
         // text gives 0.
         return text.Length == 0 ? 0 : text.Length <= single ? 1 : (int)Math.Ceiling(text.Length / (double)multi);
     }
