@@ -35,8 +35,8 @@ public partial class SmsWindow : Window
     /// </summary>
     private bool _sending;
     /// <summary>
-    /// Set only by the Closing handler in direct mode and never reset; the loop checks it before
-    /// each recipient.
+    /// Set only by the Closing handler in direct mode and reset when a direct send starts; the loop
+    /// checks it before each recipient.
     /// </summary>
     private bool _stopRequested;
 
@@ -220,6 +220,7 @@ public partial class SmsWindow : Window
         }
 
         _sending = true;
+        _stopRequested = false;
         SetEditing(false);
 
         int sent = 0, failed = 0;
