@@ -154,10 +154,10 @@ public sealed class CallRecord
     public bool IsMissed => Direction == "Gelen" && Info == "Cevapsız";
 
     /// <summary>
-    /// 75 seconds gives "01:15"; zero gives an empty string.
+    /// 75 seconds gives "01:15", 3700 gives "1:01:40"; zero gives an empty string.
     /// </summary>
     [JsonIgnore]
-    public string Duration => Seconds > 0 ? TimeSpan.FromSeconds(Seconds).ToString("mm\\:ss") : "";
+    public string Duration => Seconds > 0 ? TimeSpan.FromSeconds(Seconds).ToString(Seconds >= 3600 ? "h\\:mm\\:ss" : "mm\\:ss") : "";
 
     /// <summary>Çevrilmiş yön metni; hat biliniyorsa parantezde eklenir.</summary>
     [JsonIgnore]
