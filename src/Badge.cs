@@ -53,7 +53,8 @@ public static class Badge
     {
         // The icon is requested at 32 by 32, so the badge coordinates below line up with the
         // bitmap.
-        using var icon = new Icon(Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!, 32, 32);
+        using var associated = Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
+        using var icon = new Icon(associated, 32, 32);
         using var bitmap = icon.ToBitmap();
         using (var g = Graphics.FromImage(bitmap))
         {

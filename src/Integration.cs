@@ -40,9 +40,9 @@ public static class Integration
                 prog.SetValue("", "URL:SELLEZA Information Technologies");
                 // An empty URL Protocol value marks the key as a link scheme handler.
                 prog.SetValue("URL Protocol", "");
-                prog.CreateSubKey("DefaultIcon")!.SetValue("", $"\"{Exe}\",0");
+                using (var icon = prog.CreateSubKey("DefaultIcon")!) icon.SetValue("", $"\"{Exe}\",0");
                 // %1 receives the clicked link and is quoted so spaces in it survive.
-                prog.CreateSubKey(@"shell\open\command")!.SetValue("", $"\"{Exe}\" \"%1\"");
+                using (var command = prog.CreateSubKey(@"shell\open\command")!) command.SetValue("", $"\"{Exe}\" \"%1\"");
             }
             using (var cap = Registry.CurrentUser.CreateSubKey(CapabilitiesKey)!)
             {
@@ -59,7 +59,8 @@ public static class Integration
                 using var key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{scheme}")!;
                 key.SetValue("", $"URL:{scheme}");
                 key.SetValue("URL Protocol", "");
-                key.CreateSubKey(@"shell\open\command")!.SetValue("", $"\"{Exe}\" \"%1\"");
+                using var command = key.CreateSubKey(@"shell\open\command")!;
+                command.SetValue("", $"\"{Exe}\" \"%1\"");
             }
             // Rewrites the Run value only when autostart is already on, so that it points at the
             // current path.
@@ -76,7 +77,7 @@ public static class Integration
     {
         try
         {
-            var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes", true);
+            using var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes", true);
             classes?.DeleteSubKeyTree(ProgId, false);
             foreach (string scheme in Schemes)
             {
