@@ -232,7 +232,8 @@ public static class PbxApi
 
 	private static string First(JsonObject item, params string[] keys)
 	{
-		foreach (var (key, node) in item)
+		// Fields are tried in the order of keys, not in the order the JSON lists them.
+		foreach (var (key, node) in item.OrderBy(p => Array.FindIndex(keys, k => k.Equals(p.Key, StringComparison.OrdinalIgnoreCase))))
 		{
 			if (keys.Contains(key, StringComparer.OrdinalIgnoreCase)
 				&& (node?.ToString().Trim() is { Length: > 0 } value))
