@@ -60,7 +60,7 @@ public sealed class CrmClient : IDisposable
 
 			if (!response.IsSuccessStatusCode)
 				{
-				CrmCall<CrmProvisioning> failed = await CrmDeviceApi.FailAsync<CrmProvisioning>(response, cancellationToken).ConfigureAwait(false);
+				CrmCall<CrmProvisioning> failed = await CrmDeviceApi.FailAsync<CrmProvisioning>(response, deadline.Token).ConfigureAwait(false);
 				return CrmResult.Fail(MapError(failed.Code) ?? failed.Error, failed.RetryAfter, failed.MinVersion);
 				}
 
