@@ -1553,7 +1553,7 @@ public partial class MainWindow : Window
         }
         var contact = ContactNameOf(record.Number);
         var name = contact.Length > 0 ? contact : record.Number;
-        var info = $"{record.Started:dd.MM.yyyy HH:mm} · {Loc.T(record.Direction)} · {TimeSpan.FromSeconds(record.Seconds):mm\\:ss}";
+        var info = $"{record.Started:dd.MM.yyyy HH:mm} · {Loc.T(record.Direction)} · {record.Duration}";
         new PlayerWindow(path, name, info, PbxRecordings.FileName(record)) { Owner = this }.Show();
     }
 
