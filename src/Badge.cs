@@ -10,7 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using Brush2d = System.Drawing.Drawing2D.SmoothingMode;
+using SmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
 using Font = System.Drawing.Font;
 using FontStyle = System.Drawing.FontStyle;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
@@ -58,7 +58,7 @@ public static class Badge
         using var bitmap = icon.ToBitmap();
         using (var g = Graphics.FromImage(bitmap))
         {
-            g.SmoothingMode = Brush2d.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             using var red = new SolidBrush(System.Drawing.Color.FromArgb(194, 8, 66));
             // The 18-pixel square starting at 14,14 ends at 32 and fills the bottom-right corner.
             g.FillRectangle(red, 14, 14, 18, 18);

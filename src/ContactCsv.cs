@@ -85,7 +85,7 @@ public static class ContactCsv
         // The separator is chosen per line: a semicolon outside quotes wins, then a tab, else a
         // comma. For "Doe; Jo";0532 the first semicolon is quoted and the second is not, which
         // gives the fields Doe; Jo and 0532.
-        var separator = FirstOutsideQuotes(line, ';') ? ';' : FirstOutsideQuotes(line, '\t') ? '\t' : ',';
+        var separator = OccursOutsideQuotes(line, ';') ? ';' : OccursOutsideQuotes(line, '\t') ? '\t' : ',';
         var fields = new List<string>();
         var current = new StringBuilder();
         var quoted = false;
@@ -132,7 +132,7 @@ public static class ContactCsv
         return fields;
     }
 
-    private static bool FirstOutsideQuotes(string line, char separator)
+    private static bool OccursOutsideQuotes(string line, char separator)
     {
         var quoted = false;
         foreach (var c in line)

@@ -59,7 +59,7 @@ public sealed class FileCrmLinkStore : ICrmLinkStore
 	public void Delete() => Storage.DeleteCrmLink();
 	}
 
-/// <param name="Account"><c>null</c> unless <see cref="CrmSyncStatus.Changed"/>.</param>
+/// <param name="Account"><c>null</c> unless <see cref="CrmSyncStatus.Updated"/> or <see cref="CrmSyncStatus.Unchanged"/>.</param>
 /// <param name="RetryAfter">Retry-After of a 429 — the app waits rather than hammering.</param>
 /// <param name="MinVersion">The CRM's own minimum version, carried by a 426 response.</param>
 public sealed record CrmSyncResult(CrmSyncStatus Status, Account? Account, CrmError Error, TimeSpan? RetryAfter = null, string? MinVersion = null);

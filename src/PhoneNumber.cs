@@ -24,8 +24,8 @@ public static class PhoneNumber
         // If the outbound number has no digits, International returns an empty string and only the
         // extension is sent. For example, outbound "0212 555 00 00" with user "abc105" gives
         // "+902125550000,105".
-        var test = International(outbound);
-        return test is { Length: > 0 } ? test + "," + Extension(user) : Extension(user);
+        var international = International(outbound);
+        return international is { Length: > 0 } ? international + "," + Extension(user) : Extension(user);
     }
 
     /// <summary>
