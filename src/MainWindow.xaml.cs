@@ -149,7 +149,7 @@ public partial class MainWindow : Window
     /// other value as "all".
     /// </summary>
     private string _callFilter = "all";
-    private readonly CrmSession _crm = new(new FileCrmLinkStore(), null, null, null, null, null, null);
+    private readonly CrmSession _crm = new(new FileCrmLinkStore());
     private readonly DispatcherTimer _crmTimer = new() { Interval = CrmSyncInterval };
     /// <summary>
     /// Prevents overlapping syncs. A timer tick or a manual sync that arrives while one is in
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         // waiting does a tick start a new sync.
         _crmTimer.Tick += (_, _) =>
         {
-            if (_pairedPending is { } code) OnPaired(code);
+            if (_pairedPending is { } paired) OnPaired(paired);
             else if (_crmPending is { } update) ApplyCrmResult(update);
             else _ = SyncCrm();
         };
@@ -385,19 +385,18 @@ public partial class MainWindow : Window
         if (!_lines.Remove(account, out var line)) return;
         Volatile.Write(ref _lineSnapshot, _lines.Values.ToArray());
         _lineStatus.Remove(line);
-        var old = line;
         // Disconnecting runs on the thread pool and logs its errors instead of throwing, so the
         // task in _disconnecting never faults.
         var disconnect = Task.Run(async () =>
         {
-            try { await old.Disconnect(); }
+            try { await line.Disconnect(); }
             catch (Exception ex) { Log.Write($"Eski kayıt silinemedi: {ex.Message}"); }
         });
         // Chains this disconnect after all earlier ones. A line added later waits for every
         // pending unregister, not just this one.
         _disconnecting = Task.WhenAll(_disconnecting, disconnect);
         // The line is disposed only after its disconnect finishes, whether that succeeded or not.
-        _ = disconnect.ContinueWith(_ => old.Dispose());
+        _ = disconnect.ContinueWith(_ => line.Dispose());
         ShowRegistrationSummary();
     }
 
@@ -1102,8 +1101,8 @@ public partial class MainWindow : Window
         MicMuteButton.IsEnabled = inCall;
         MicMuteButton.Content = _phone.IsMuted ? MicOffGlyph : MicOnGlyph;
         MicMuteButton.SetResourceReference(Control.ForegroundProperty, _phone.IsMuted ? "CrimsonText" : "InkMuted");
-        var crimson = Brush(inCall ? "Crimson" : "Graphite");
-        foreach (var bracket in new[] { BracketTL, BracketTR, BracketBL, BracketBR }) bracket.Stroke = crimson;
+        var bracketBrush = Brush(inCall ? "Crimson" : "Graphite");
+        foreach (var bracket in new[] { BracketTL, BracketTR, BracketBL, BracketBR }) bracket.Stroke = bracketBrush;
         // The timer starts only on entering InCall, so repeated InCall events, such as after hold,
         // keep the original start time.
         if (inCall && !_timer.IsEnabled) { _callStart = DateTime.Now; TimerText.Text = CallTimerText(); _timer.Start(); }

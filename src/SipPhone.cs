@@ -450,9 +450,9 @@ public sealed class SipPhone : IDisposable
             string targetUri = TargetUri(target);
             // Double quotes are removed from the display name so the quoted form stays
             // well-formed: "Name" <sip:user@domain>, or the bare address when there is no name.
-            string id = _account.DisplayName.Replace("\"", "");
+            string displayName = _account.DisplayName.Replace("\"", "");
             string fromAddress = $"<sip:{_user}@{domain}>";
-            string fromHeader = id.Length > 0 ? $"\"{id}\" {fromAddress}" : fromAddress;
+            string fromHeader = displayName.Length > 0 ? $"\"{displayName}\" {fromAddress}" : fromAddress;
             var call = new SIPCallDescriptor(_user, _password, targetUri, fromHeader, targetUri, null, null, _account.EffectiveAuthUser,
                 SIPCallDirection.Out, "application/sdp", null, _publicAddress);
             // The Call-ID lets the ringing and hangup handlers ignore events that belong to
@@ -794,7 +794,7 @@ public sealed class SipPhone : IDisposable
         CallAudio.SpeakerGain = (float)Math.Clamp(volume, 0, 1);
 
     public static double? GetMicrophoneVolume() => AudioDevices.GetMicrophoneVolume();
-    public static void SetMicrophoneVolume(double percent) => AudioDevices.SetMicrophoneVolume(percent);
+    public static void SetMicrophoneVolume(double volume) => AudioDevices.SetMicrophoneVolume(volume);
 
     /// <summary>
     /// Ends any call first while the host's handlers can still hear about it, then unhooks the
@@ -1373,10 +1373,9 @@ public sealed class SipPhone : IDisposable
     /// rest releases the media watch, the consult, the session and the audio, then raises
     /// CallFinished and sets Idle.
     /// </summary>
-    private void Finish(ActiveCall expected, string info)
+    private void Finish(ActiveCall active, string info)
     {
-        if (Interlocked.CompareExchange(ref _active, null, expected) != expected) return;
-        var active = expected;
+        if (Interlocked.CompareExchange(ref _active, null, active) != active) return;
         _failure = null;
         // Media statistics are logged only for calls that were answered.
         if (active.Answered is not null)

@@ -373,7 +373,7 @@ public static class Storage
         // Bozuk dosyanın kopyası saklanır, sonra .bak yedeği denenir.
         try { File.Copy(path, path + ".bozuk", true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         // The backup is tried only if a .bak exists; its own failure reason is not logged.
-        if (File.Exists(path + ".bak") && TryRead(path + ".bak", out T? backed, out string backFailure))
+        if (File.Exists(path + ".bak") && TryRead(path + ".bak", out T? backed, out _))
         {
             Log.Write(name + " için son sağlam kopya kullanılıyor");
             return backed;

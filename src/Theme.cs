@@ -104,7 +104,7 @@ public static class Theme
         DwmSetWindowAttribute(handle, DwmUseImmersiveDarkMode, ref dark, sizeof(int));
         // Fixed per mode and not read from the key table, so editing the table leaves the title
         // bar colour unchanged.
-        int caption = IsLight ? (int)15659507 : (int)1051918;
+        int caption = IsLight ? 15659507 : 1051918;
         DwmSetWindowAttribute(handle, DwmCaptionColor, ref caption, sizeof(int));
     }
 

@@ -253,9 +253,8 @@ public partial class TransferWindow : Window
         var at = SearchBox.SelectionStart;
         // The glyph replaces any selection: with "1234", the caret at 2 and no selection, pressing
         // 5 gives "12534" with the caret at 3.
-        var text = SearchBox.Text.Remove(at, SearchBox.SelectionLength).Insert(at, glyph);
         // Setting Text raises OnSearchChanged, which refilters the list.
-        SearchBox.Text = text;
+        SearchBox.Text = SearchBox.Text.Remove(at, SearchBox.SelectionLength).Insert(at, glyph);
         SearchBox.Focus();
         SearchBox.CaretIndex = at + glyph.Length;
     }
