@@ -78,7 +78,7 @@ public partial class App : Application
         window.Reveal();
         if (command == SettingsCommand) window.OpenSettings();
         else if (command == AccountCommand) window.OpenAccount();
-        else if (command == WebsiteCommand) Process.Start(new ProcessStartInfo("https://selleza.com") { UseShellExecute = true });
+        else if (command == WebsiteCommand) Process.Start(new ProcessStartInfo(AppInfo.Website) { UseShellExecute = true });
     }
 
     /// <summary>

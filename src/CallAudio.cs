@@ -83,7 +83,7 @@ public sealed class CallAudio(string microphone, string speaker, IReadOnlyList<s
             capture.DataAvailable += (_, e) => buffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
             capture.RecordingStopped += (_, e) => { if (e.Exception is not null) { MicrophoneWorking = false; Log.Write("Mikrofon durdu: " + e.Exception.Message); } };
             capture.StartRecording();
-            (_capture, _captured, _microphone) = (capture, buffer, AudioDevices.Adapt(buffer.ToSampleProvider(), 8000, 1));
+            (_capture, _captured, _microphone) = (capture, buffer, AudioDevices.Adapt(buffer.ToSampleProvider(), Narrowband.SampleRate, Narrowband.Channels));
             MicrophoneWorking = true;
             // A device that opens fine still captures silence when Windows privacy denies it.
             if (AudioDevices.MicrophoneBlockedByPrivacy()) Log.Write("Mikrofon Windows gizlilik ayarlarında engelli");

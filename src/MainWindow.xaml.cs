@@ -34,7 +34,7 @@ namespace Softphone;
 
 public partial class MainWindow : Window
 {
-    private const string AppTitle = "SELLEZA Information Technologies";
+    private const string AppTitle = AppInfo.Name;
     private const string MicOnGlyph = "\uE720";
     private const string MicOffGlyph = "\uF781";
     private const string SpeakerOnGlyph = "\uE767";
@@ -810,7 +810,7 @@ public partial class MainWindow : Window
         // shows them read-only.
         var dialog = new SettingsWindow(_settings, _updates.IsInstalled,
             _crm.Link is { SettingsManaged: true })
-        { Owner = IsVisible ? this : null };
+        { Owner = DialogOwner };
         if (!dialog.ShowDialog().GetValueOrDefault()) return;
         // The dialog's result replaces _settings as a whole; ApplySettings then hands the new
         // object to every line.
@@ -1703,7 +1703,7 @@ public partial class MainWindow : Window
 
     private void OnLanguageToggle(object sender, RoutedEventArgs e)
     {
-        _settings.Language = Loc.IsEnglish ? "tr" : "en";
+        _settings.Language = Loc.IsEnglish ? Loc.Turkish : Loc.English;
         Storage.SaveSettings(_settings);
         // Loc.Set raises Loc.Changed, and OnLanguageChanged then relabels the window.
         Loc.Set(_settings.Language);
@@ -1727,7 +1727,7 @@ public partial class MainWindow : Window
 
     private void OnThemeToggle(object sender, RoutedEventArgs e)
     {
-        _settings.Theme = Theme.IsLight ? "koyu" : "acik";
+        _settings.Theme = Theme.IsLight ? Theme.Dark : Theme.Light;
         Storage.SaveSettings(_settings);
         // Theme.Set raises Theme.Changed, which calls OnThemeChanged.
         Theme.Set(_settings.Theme);

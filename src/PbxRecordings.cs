@@ -35,7 +35,7 @@ public static class PbxRecordings
 
     /// <summary>Çalmadan önce inilen yerel kopya.</summary>
     public static string CachePath(CallRecord record) =>
-        Path.Combine(Path.GetTempPath(), "SELLEZA Information Technologies", "Kayitlar", FileName(record));
+        Path.Combine(Path.GetTempPath(), AppInfo.DataFolder, "Kayitlar", FileName(record));
 
     /// <summary>Önceki oturumlardan kalan geçici kopyaları temizler.</summary>
     public static void PurgeCache()
@@ -44,7 +44,7 @@ public static class PbxRecordings
         // open, is only logged and not thrown.
         try
         {
-            var folder = Path.Combine(Path.GetTempPath(), "SELLEZA Information Technologies", "Kayitlar");
+            var folder = Path.Combine(Path.GetTempPath(), AppInfo.DataFolder, "Kayitlar");
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
         }
@@ -129,7 +129,7 @@ public static class PbxRecordings
             // TaskCanceledException, which the catch below turns into a message.
             var bytes = await Http.GetByteArrayAsync(api + "/?" + query);
             // Birkaç baytlık yanıt kayıt sayılmıyor.
-            if (bytes.Length < 33)
+            if (bytes.Length < GsmDecoder.FrameBytes)
                 return new Found(false, Loc.T("Santraldeki kayıt dosyası boş."), []);
             Log.Write($"Santral kaydı alındı: cdr={best.Id}, {bytes.Length} bayt");
             // The raw bytes are converted before returning, so a successful Found carries WAV data

@@ -136,7 +136,7 @@ public sealed class SipPhone : IDisposable
     /// </summary>
     static SipPhone()
     {
-        SIPConstants.SipUserAgentVersionString = "SELLEZA Information Technologies " + AppInfo.Version;
+        SIPConstants.SipUserAgentVersionString = AppInfo.Name + " " + AppInfo.Version;
     }
 
     /// <summary>

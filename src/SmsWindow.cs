@@ -284,7 +284,7 @@ public partial class SmsWindow : Window
         // in CRM mode.
         var call = await api.SendSmsAsync(
             _recipients.Select(r => (r.Number, r.Name)).ToList(),
-            MessageInput.Text, Loc.IsEnglish ? "en" : "tr", CancellationToken.None);
+            MessageInput.Text, Loc.Current, CancellationToken.None);
         _sending = false;
 
         // On a failed request, editing is re-enabled even in bulk mode and the error is passed to

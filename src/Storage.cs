@@ -92,7 +92,7 @@ public sealed class Account
     /// Default for records missing the field; Normalize writes the same address when the file holds
     /// null.
     /// </summary>
-    public string Server { get; set; } = "203.0.113.10";
+    public string Server { get; set; } = AppInfo.DefaultServer;
     public string Proxy { get; set; } = "";
     public string User { get; set; } = "";
 
@@ -421,7 +421,7 @@ public static class Storage
         switch (value)
         {
             case Account account:
-                account.Server ??= "203.0.113.10";
+                account.Server ??= AppInfo.DefaultServer;
                 account.Proxy ??= "";
                 account.User ??= "";
                 account.Domain ??= "";

@@ -36,7 +36,7 @@ public sealed class UpdateService
     {
         try
         {
-            return new UpdateManager(new SimpleWebSource("https://selleza.com/softphone/"));
+            return new UpdateManager(new SimpleWebSource(AppInfo.UpdateUrl));
         }
         catch (Exception ex)
         {
